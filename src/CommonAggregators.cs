@@ -22,6 +22,87 @@ namespace NReco.PivotData
     }
 
     /// <summary>
+    /// Counts pushed rows.
+    /// </summary>
+    public class CountAggregator : IAggregator
+    {
+        uint count = 0;
+
+        /// <summary>
+        /// Instance constructor
+        /// </summary>
+        public CountAggregator() {
+        }
+
+        /// <summary>
+        /// Instance constructor with initial state (the number of rows)
+        /// </summary>
+        public CountAggregator(object state) {
+            count = Convert.ToUInt32(state);
+        }
+
+        public void Push(object r, Func<object, string, object> getValue)
+        {
+            count++;
+        }
+
+        /// <summary>
+        /// Returns number of pushed rows
+        /// </summary>
+        public object Value { get { return count; } }
+
+        public uint Count { get { return count; } }
+
+        public void Merge(IAggregator aggr)
+        {
+            var srcAggregator = aggr as CountAggregator;
+            if (srcAggregator == null)
+                throw new ArgumentException("aggr");
+            count += srcAggregator.count;
+        }
+
+        public object GetState()
+        {
+            return count;
+        }
+    }
+
+    /// <summary>
+    /// Creates aggregator that counts rows.
+    /// </summary>
+    public class CountAggregatorFactory : IAggregatorFactory
+    {
+        public CountAggregatorFactory()
+        {
+        }
+
+        public IAggregator Create()
+        {
+            return new CountAggregator();
+        }
+
+        /// <summary>
+        /// Creates aggregator instance using previously serialized state.
+        /// </summary>
+        public IAggregator Create(object state) {
+            return new CountAggregator(state);
+        }
+
+        /// <summary>
+        /// The factory has no settings, so any two CountAggregatorFactory instances are equal.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            return obj is CountAggregatorFactory;
+        }
+
+        public override string ToString()
+        {
+            return "Count";
+        }
+    }
+
+    /// <summary>
     /// Stores values (as list) from row datapoints.
     /// </summary>
     /// <remarks>
