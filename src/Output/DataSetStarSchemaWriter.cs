@@ -27,6 +27,7 @@ namespace NReco.PivotData.Output
             FactsTableName = "facts";
             ResolveDimTableName = DefaultDimTableName;
             ResolveAggregatorFieldName = DefaultAggregatorFieldName;
+            ResolveDimType = (dim, keys) => SuggestDimKeyType(keys);
         }
 
         string DefaultDimTableName(string dimension)
@@ -92,7 +93,7 @@ namespace NReco.PivotData.Output
 
                 var dimKeyField = String.Format("{0}_id", dimTableName);
                 var dimKeyColumn = factsTbl.Columns.Add(dimKeyField, typeof(int));
-                var dimKeyType = SuggestDimKeyType(dimKeys[i].Keys);
+                var dimKeyType = ResolveDimType(dim, dimKeys[i].Keys.ToArray());
                 dimKeyTypes[i] = dimKeyType;
 
                 // create dim table

@@ -46,7 +46,7 @@ namespace NReco.PivotData.Output {
                 for (int j = 0; j < valueKey.DimKeys.Length; j++)
                     values[j] = valueKey.DimKeys[j];
                 for (int j = 0; j < pvtTbl.ColumnKeys.Length; j++)
-                    fillAggr(values, valueKey.DimKeys.Length+j, pvtTbl.GetValue(pvtTbl.RowKeys[i], pvtTbl.ColumnKeys[j]));
+                    fillAggr(values, valueKey.DimKeys.Length+j*aggrs.Length, pvtTbl.GetValue(pvtTbl.RowKeys[i], pvtTbl.ColumnKeys[j]));
 
                 tbl.Rows.Add(values);
             }
