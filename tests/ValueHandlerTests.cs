@@ -48,6 +48,9 @@ namespace NReco.PivotData.Tests
             Assert.Equal(1, StringHelper.DamerauLevenshteinDistance("Germany", "Germnay", 2));
             Assert.Equal(2, StringHelper.DamerauLevenshteinDistance("ab", "abcd", 1));
             Assert.Equal(int.MaxValue, StringHelper.DamerauLevenshteinDistance("Germany", "France", 2));
+            // short strings are no closer than their edits
+            Assert.Equal(int.MaxValue, StringHelper.DamerauLevenshteinDistance("Germany", "UK", 2));
+            Assert.Equal(2, StringHelper.DamerauLevenshteinDistance("UK", "", 2));
         }
     }
 }

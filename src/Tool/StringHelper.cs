@@ -16,7 +16,7 @@ namespace NReco.PivotData.Tool
 			if (String.IsNullOrEmpty(s1))
 				return (s2 ?? String.Empty).Length;
 			if (String.IsNullOrEmpty(s2))
-				return 0;
+				return s1.Length;
 
 			if (s2.Contains(s1))
 				return s2.Length-s1.Length;
@@ -40,6 +40,8 @@ namespace NReco.PivotData.Tool
 			for (int icnt = 1; icnt <= size1; icnt++)
 			{
 				int icnt1 = (icnt - 1), icnt2 = icnt - 2;
+				// deleting the first icnt characters of s1 costs icnt
+				dist[icnt % 3, 0] = icnt;
 				int minDist = threshold;
 				for (int jcnt = 1; jcnt <= dist.GetUpperBound(1); jcnt++)
 				{
