@@ -31,9 +31,9 @@ namespace NReco.PivotData
             this.pvtData = pvtData;
             rowDimIdx = GetDimIndexes(rows);
             colDimIdx = GetDimIndexes(columns);
+            dataKeys = new HashSet<ValueKey>(pvtData.Select(dp => new ValueKey(dp.Key)));
             rowKeys = GetKeys(rowDimIdx);
             columnKeys = GetKeys(colDimIdx);
-            dataKeys = new HashSet<ValueKey>(pvtData.Select(dp => new ValueKey(dp.Key)));
         }
 
         int[] GetDimIndexes(string[] dims)
@@ -51,7 +51,7 @@ namespace NReco.PivotData
         /// </summary>
         ValueKey[] GetKeys(int[] dimIdx)
         {
-            var keys = pvtData.Select(dp => new ValueKey(dimIdx.Select(i => dp.Key[i]).ToArray())).Distinct().ToList();
+            var keys = dataKeys.Select(k => new ValueKey(dimIdx.Select(i => k.DimKeys[i]).ToArray())).Distinct().ToList();
             keys.Sort((a, b) => {
                 for (int i = 0; i < dimIdx.Length; i++) {
                     var res = Comparer<object>.Default.Compare(a.DimKeys[i], b.DimKeys[i]);
