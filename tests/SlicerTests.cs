@@ -93,7 +93,7 @@ namespace NReco.PivotData.Tests
         public void DamerauLevenshteinMergesMisspeltKeys()
         {
             var sliced = Slice(@"{""DerivedDimensions"": {""country"":
-                ""Merge.ByDamerauLevenshteinDistance(Dimensions[\""country\""], new[] {\""Germany\"", \""France\""}, 2)""}}");
+                ""Merge.ByDamerauLevenshteinDistance(Dimensions[\""country\""], new[] {\""Germany\"", \""France\"", \""UK Overseas\""}, 2)""}}");
             Assert.Equal(new Dictionary<ValueKey, object> {
                 { new ValueKey("USA"), 3u }, { new ValueKey("UK"), 1u },
                 { new ValueKey("Germany"), 2u }, { new ValueKey("France"), 1u } }, Counts(sliced));

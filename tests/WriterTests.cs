@@ -88,9 +88,9 @@ namespace NReco.PivotData.Tests
             Assert.Equal(6, res.FactsTable.Rows.Count);
 
             var usa2022 = res.FactsTable.Rows.Cast<DataRow>().Single(r => (uint)r["value0"] == 2);
-            // the writer relates each facts key column (parent) to its dimension's id column (child)
-            Assert.Equal("USA", usa2022.GetChildRows("country_id_FK").Single()["key"]);
-            Assert.Equal(2022, usa2022.GetChildRows("year_id_FK").Single()["key"]);
+            // each dimension id column (parent) is related to its facts key column (child)
+            Assert.Equal("USA", usa2022.GetParentRow("country_id_FK")["key"]);
+            Assert.Equal(2022, usa2022.GetParentRow("year_id_FK")["key"]);
         }
 
         [Fact]

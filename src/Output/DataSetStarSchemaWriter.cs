@@ -104,7 +104,7 @@ namespace NReco.PivotData.Output
                 // fill dim table
                 FillDimTable(dimTbl, dimKeyType, dimKeys[i]);
 
-                StarDS.Relations.Add(String.Format("{0}_FK", dimKeyField), dimKeyColumn, dimTbl.PrimaryKey[0], false);
+                StarDS.Relations.Add(String.Format("{0}_FK", dimKeyField), dimTbl.PrimaryKey[0], dimKeyColumn, false);
             }
 
             CreateValueFields(pvtData, factsTbl);

@@ -177,15 +177,15 @@ namespace NReco.PivotData.Tool
 
 			/// <summary>
 			/// Returns the closest match, or the input if none is within maxDistance.
-			/// Over-threshold distances come back as Int32.MaxValue and are never less than
-			/// minDist. On a tie, the earlier match value wins.
+			/// Distances over maxDistance are skipped, including the length difference that
+			/// StringHelper returns for contained strings. On a tie, the earlier match value wins.
 			/// </summary>
 			public string ByDamerauLevenshteinDistance(string input, string[] matchValues, int maxDistance) {
 				var minDist = Int32.MaxValue;
 				string minDistValue = null;
 				for (var j=0;j<matchValues.Length;j++) {
 					var dist = StringHelper.DamerauLevenshteinDistance(matchValues[j], input, maxDistance);
-					if (dist<minDist) {
+					if (dist<=maxDistance && dist<minDist) {
 						minDist = dist;
 						minDistValue = matchValues[j];
 					}
