@@ -197,10 +197,7 @@ namespace NReco.PivotData
         /// </summary>
         public override bool Equals(object obj)
         {
-            var lFactory = obj as ListAggregatorFactory;
-            if (lFactory == null)
-                return false;
-            return true;
+            return obj is ListAggregatorFactory;
         }
 
         public override string ToString()

@@ -143,8 +143,7 @@ namespace NReco.PivotData
                     }
                 }
                 if (keysMatch) {
-                    var vAggr = Values[i];
-                    res.Merge(vAggr);
+                    res.Merge(Values[i]);
                 }
 	    }
 	    return res;

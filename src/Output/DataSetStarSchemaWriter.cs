@@ -167,8 +167,7 @@ namespace NReco.PivotData.Output
         {
             foreach (var kv in keyIndexes)
             {
-                object[] dimLine = new object[]{ kv.Value, kv.Key };
-                dimTbl.Rows.Add(dimLine);
+                dimTbl.Rows.Add(kv.Value, kv.Key);
             }
         }
 

@@ -65,8 +65,7 @@ namespace NReco.PivotData.Output
             var dimKeys = new object[k.DimKeys.Length];
             for (int i = 0; i < dimKeys.Length; i++)
                 dimKeys[i] = i<=toIdx ? k.DimKeys[i] : Key.Empty;
-            var keyObj = new ValueKey(dimKeys);
-            return keyObj;
+            return new ValueKey(dimKeys);
         }
 
         static bool IsGroupedKey(ValueKey prevKey, ValueKey key, int dimIdx) {

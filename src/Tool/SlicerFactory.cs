@@ -52,7 +52,7 @@ namespace NReco.PivotData.Tool
 							dimDataContext.VK = dimKeys;
 							// Expressions may use only "Dimensions" and "Merge". Any other
 							// variable name throws.
-							var res = lambdaParser.Eval( Convert.ToString(dimEntry.Value), varName => {
+							return lambdaParser.Eval( Convert.ToString(dimEntry.Value), varName => {
 								switch (varName) {
 									case "Dimensions":
 										return dimDataContext;
@@ -61,7 +61,6 @@ namespace NReco.PivotData.Tool
 								}
 								throw new Exception(String.Format("Unknown variable: {0}", varName));
 							});
-							return res;
 						});
 					}
 				}
