@@ -44,15 +44,15 @@ namespace NReco.PivotData.Output
         {
             if (pvtData.AggregatorFactory is CompositeAggregatorFactory)
             {
-                var cmpAggr = (CompositeAggregatorFactory)pvtData.AggregatorFactory;
+                var cmpAggrFactory = (CompositeAggregatorFactory)pvtData.AggregatorFactory;
                 var aggrOne = pvtData.First().Value;
                 var cmpAggrOne = (CompositeAggregator)aggrOne;
 
-                for (int i=0; i<cmpAggr.Factories.Length; i++)
+                for (int i=0; i<cmpAggrFactory.Factories.Length; i++)
                 {
                     var valueType = cmpAggrOne.Aggregators[i].Value.GetType();
                     var valueColumn = factsTbl.Columns.Add(ResolveAggregatorFieldName(i), valueType);
-                    valueColumn.Caption = cmpAggr.Factories[i].ToString();
+                    valueColumn.Caption = cmpAggrFactory.Factories[i].ToString();
                 }
                 return;
             }
@@ -116,11 +116,11 @@ namespace NReco.PivotData.Output
 
             if (pvtData.AggregatorFactory is CompositeAggregatorFactory)
             {
-                var cmpAggr = (CompositeAggregatorFactory)pvtData.AggregatorFactory;
+                var cmpAggrFactory = (CompositeAggregatorFactory)pvtData.AggregatorFactory;
                 fillValueAction = FillCompositeAggregatorValue;
 
-                mappingRes.FactsTableMeasureColumns = new DataColumn[cmpAggr.Factories.Length];
-                for (int i = 0; i<cmpAggr.Factories.Length; i++) {
+                mappingRes.FactsTableMeasureColumns = new DataColumn[cmpAggrFactory.Factories.Length];
+                for (int i = 0; i<cmpAggrFactory.Factories.Length; i++) {
                     mappingRes.FactsTableMeasureColumns[i] = factsTbl.Columns[factsStartColIdx + i];
                 }
             }

@@ -108,8 +108,8 @@ namespace NReco.PivotData.Output {
                 var colCaption = GetKeyColumnCaption(pvtTbl, pvtTbl.ColumnKeys[i]);
                 for (int j = 0; j < aggrs.Length; j++)
                 {
-                    var textCol = aggrs.Length == 1 ? colCaption : colCaption + ColumnCaptionSeparator + aggrs[j].Name;
-                    createDataColumn(textCol, aggrs[j].ValueType);
+                    var aggrColCaption = aggrs.Length == 1 ? colCaption : colCaption + ColumnCaptionSeparator + aggrs[j].Name;
+                    createDataColumn(aggrColCaption, aggrs[j].ValueType);
                 }
             }
 
@@ -161,8 +161,8 @@ namespace NReco.PivotData.Output {
             var res = new List<AggrInfo>();
             if (pvtTbl.PivotData.AggregatorFactory is CompositeAggregatorFactory)
             {
-                var cmpAggr = (CompositeAggregatorFactory)pvtTbl.PivotData.AggregatorFactory;
-                foreach (var aggrFact in cmpAggr.Factories)
+                var cmpAggrFactory = (CompositeAggregatorFactory)pvtTbl.PivotData.AggregatorFactory;
+                foreach (var aggrFact in cmpAggrFactory.Factories)
                 {
                     var aggr = aggrFact.Create();
                     res.Add(new AggrInfo { Name = formatAggrHandler(aggrFact), ValueType = aggr.Value.GetType() });
