@@ -32,8 +32,6 @@ namespace NReco.PivotData.Tool
 			//prefill the matrix
 			for (int icnt = 0; icnt <= dist.GetUpperBound(0); icnt++)
 				dist[icnt, 0] = icnt;
-			for (int jcnt = 0; jcnt <= 2; jcnt++)
-				dist[jcnt, 0] = 0;
 			for (int jcnt = 0; jcnt <= dist.GetUpperBound(1); jcnt++)
 				dist[0, jcnt] = jcnt;
 
